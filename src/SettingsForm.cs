@@ -1,0 +1,61 @@
+namespace Autodesk.AutoCAD.Interfere
+{
+    using System;
+    using System.Windows.Forms;
+
+    /// <summary>
+    /// The INTERFERE settings: whether a pair's two objects or its interference object is highlighted
+    /// </summary>
+    internal class SettingsForm : Form
+    {
+        internal SettingsForm(InterfereApplication application)
+        {
+            this.Text = LocalResources.GetString("IDS_INTERFERE_SETTINGS_TITLE");
+            this.FormBorderStyle = FormBorderStyle.FixedDialog;
+            this.MaximizeBox = false;
+            this.MinimizeBox = false;
+            this.AutoSize = true;
+            this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            this.StartPosition = FormStartPosition.CenterScreen;
+
+            RadioButton pairRadioButton = new RadioButton();
+            pairRadioButton.Name = "pairRadioButton";
+            pairRadioButton.Text = LocalResources.GetString("IDS_INTERFERE_SETTINGS_PAIR");
+            pairRadioButton.AutoSize = true;
+            pairRadioButton.Checked = application.HighlightPairs;
+            RadioButton interferenceRadioButton = new RadioButton();
+            interferenceRadioButton.Name = "interferenceRadioButton";
+            interferenceRadioButton.Text = LocalResources.GetString("IDS_INTERFERE_SETTINGS_INTERFERENCE");
+            interferenceRadioButton.AutoSize = true;
+            interferenceRadioButton.Checked = !application.HighlightPairs;
+
+            FlowLayoutPanel choices = new FlowLayoutPanel();
+            choices.FlowDirection = FlowDirection.TopDown;
+            choices.AutoSize = true;
+            choices.Dock = DockStyle.Fill;
+            choices.Controls.AddRange(new Control[] { pairRadioButton, interferenceRadioButton });
+            GroupBox highlight = new GroupBox();
+            highlight.Text = LocalResources.GetString("IDS_INTERFERE_SETTINGS_HIGHLIGHT");
+            highlight.AutoSize = true;
+            highlight.Controls.Add(choices);
+
+            Button okButton = InterfereForm.NewButton("okButton", "IDS_INTERFERE_SETTINGS_OK");
+            okButton.DialogResult = DialogResult.OK;
+            okButton.Click += (sender, e) => application.HighlightPairs = pairRadioButton.Checked;
+            Button cancelButton = InterfereForm.NewButton("cancelButton", "IDS_INTERFERE_SETTINGS_CANCEL");
+            cancelButton.DialogResult = DialogResult.Cancel;
+            this.AcceptButton = okButton;
+            this.CancelButton = cancelButton;
+
+            FlowLayoutPanel buttons = new FlowLayoutPanel();
+            buttons.AutoSize = true;
+            buttons.Controls.AddRange(new Control[] { okButton, cancelButton });
+            FlowLayoutPanel panel = new FlowLayoutPanel();
+            panel.FlowDirection = FlowDirection.TopDown;
+            panel.AutoSize = true;
+            panel.Padding = new Padding(10);
+            panel.Controls.AddRange(new Control[] { highlight, buttons });
+            this.Controls.Add(panel);
+        }
+    }
+}
