@@ -52,6 +52,7 @@ namespace Autodesk.AutoCAD.Interfere
             browse.Controls.AddRange(new Control[] { previousButton, nextButton });
             FlowLayoutPanel panel = new FlowLayoutPanel();
             panel.FlowDirection = FlowDirection.TopDown;
+            panel.WrapContents = false;
             panel.AutoSize = true;
             panel.Padding = new Padding(10);
             foreach (Label label in new Label[] { this.comparedLabel, this.firstSetLabel, this.secondSetLabel, this.pairsLabel })

@@ -1,6 +1,7 @@
 namespace Autodesk.AutoCAD.Interfere
 {
     using System;
+    using System.Drawing;
     using System.Windows.Forms;
 
     /// <summary>
@@ -29,15 +30,12 @@ namespace Autodesk.AutoCAD.Interfere
             interferenceRadioButton.AutoSize = true;
             interferenceRadioButton.Checked = !application.HighlightPairs;
 
-            FlowLayoutPanel choices = new FlowLayoutPanel();
-            choices.FlowDirection = FlowDirection.TopDown;
-            choices.AutoSize = true;
-            choices.Dock = DockStyle.Fill;
-            choices.Controls.AddRange(new Control[] { pairRadioButton, interferenceRadioButton });
+            pairRadioButton.Location = new Point(10, 20);
+            interferenceRadioButton.Location = new Point(10, 45);
             GroupBox highlight = new GroupBox();
             highlight.Text = LocalResources.GetString("IDS_INTERFERE_SETTINGS_HIGHLIGHT");
-            highlight.AutoSize = true;
-            highlight.Controls.Add(choices);
+            highlight.Size = new Size(220, 75);
+            highlight.Controls.AddRange(new Control[] { pairRadioButton, interferenceRadioButton });
 
             Button okButton = InterfereForm.NewButton("okButton", "IDS_INTERFERE_SETTINGS_OK");
             okButton.DialogResult = DialogResult.OK;
@@ -52,6 +50,7 @@ namespace Autodesk.AutoCAD.Interfere
             buttons.Controls.AddRange(new Control[] { okButton, cancelButton });
             FlowLayoutPanel panel = new FlowLayoutPanel();
             panel.FlowDirection = FlowDirection.TopDown;
+            panel.WrapContents = false;
             panel.AutoSize = true;
             panel.Padding = new Padding(10);
             panel.Controls.AddRange(new Control[] { highlight, buttons });

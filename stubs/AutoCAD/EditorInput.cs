@@ -220,7 +220,11 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             SelectionSet added = new SelectionSet(ids.Distinct().Where(id => !selected.Contains(id)));
             SelectionAddedEventArgs args = new SelectionAddedEventArgs(added);
-            if (this.SelectionAdded != null && added.Count > 0)
+            if (added.Count == 0)
+            {
+                return;
+            }
+            if (this.SelectionAdded != null)
             {
                 this.SelectionAdded(this, args);
             }
