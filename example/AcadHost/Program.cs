@@ -88,7 +88,7 @@ namespace AcadHost
                     {
                         continue;
                     }
-                    double[] numbers = words.Skip(words[0] == "insert" ? 2 : 1).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray();
+                    double[] numbers = words.Skip(words[0] == "box" || words[0] == "line" ? 1 : 2).Select(w => double.Parse(w, CultureInfo.InvariantCulture)).ToArray();
                     switch (words[0])
                     {
                         case "box":

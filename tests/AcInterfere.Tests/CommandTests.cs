@@ -8,11 +8,16 @@ namespace Autodesk.AutoCAD.Interfere.Tests
     using System;
     using System.Diagnostics;
     using System.IO;
+    using System.Linq;
     using Xunit;
 
     public class CommandTests
     {
         // handles 6 to A: boxes A and C each overlap B but not each other, a line, a box that only touches the others
+        // blocks 6 CUBE (box 7), 8 PAIR (CUBE 9 and box A), B LINES (line C); D inserts PAIR, E inserts LINES, box F overlaps both boxes of D
+        private const string Blocks = "block CUBE\nbox 0 0 0 2 2 2\nend\nblock PAIR\ninsert CUBE 0 0 0\nbox 3 0 0 4 1 1\nend\nblock LINES\nline 0 0 0 1 1 1\nend\n" +
+            "insert PAIR 20 0 0\ninsert LINES 0 0 0\nbox 21 0 0 24 1 1\n";
+
         internal const string Drawing = "box 0 0 0 2 2 2\nbox 4 0 0 6 2 2\nbox 1 1 0 5 3 1\nline 0 0 0 6 6 6\nbox 2 0 0 4 1 1\n";
 
         /// <summary>
@@ -107,6 +112,44 @@ namespace Autodesk.AutoCAD.Interfere.Tests
             string wrapped = Run(Commands.DashDoIt, Drawing, "6 7\n\n8\n\nNo\nNo\n\n\n");
             Assert.Contains("[screen] highlighted: 7 8; view frames: 7 8 6 8\nEnter an option [Next pair/eXit] <Next>: \n[screen] highlighted: 6 8; view frames: 7 8 6 8\n" +
                 "Enter an option [Next pair/eXit] <Next>: \n[screen] highlighted: 7 8; view frames: 7 8 6 8\nEnter an option [Next pair/eXit] <Next>: \n[screen] highlighted: ; ", wrapped);
+        }
+
+        [Fact]
+        public void BlockReferencesSelectedWholeHaveTheirSolidsChecked()
+        {
+            string output = Run(Commands.DashDoIt, Blocks, "D E\n\nF\n\nYes\n");
+            Assert.Contains("2 found, 1 removed, 1 total", output);
+            Assert.Contains("Objects compared: 2 in the first set with 1 in the second set\nInterfering objects in the first set: 2\nInterfering objects in the second set: 1\nInterfering pairs: 2", output);
+            Assert.Contains("[F] box 21 0 0 24 1 1\n[12] box 23 0 0 24 1 1\n[13] box 21 0 0 22 1 1\nblock", output);
+        }
+
+        [Fact]
+        public void NestedPickClonesTheSolidWhereTheBlockReferencePutsIt()
+        {
+            string output = Run(Commands.DashDoIt, Blocks, "n\nD/9/7\n\n\nF\n\nYes\n");
+            Assert.Contains("Select nested objects or [eXit] <eXit>: D/9/7 1 found\nSelect nested objects or [eXit] <eXit>: \n1 found, 0 removed, 1 total", output);
+            Assert.Contains("Interfering pairs: 1", output);
+            Assert.Contains("[F] box 21 0 0 24 1 1\n[11] box 21 0 0 22 1 1\nblock", output);
+        }
+
+        [Fact]
+        public void HiddenLayersAndNonSolidPicksAreLeftOut()
+        {
+            string output = Run(Commands.DashDoIt, Blocks, "D\n\nF\n\nYes\n", db =>
+            {
+                ObjectId frozen = db.AddDBObject(new LayerTableRecord { IsFrozen = true });
+                using (Transaction trans = db.TransactionManager.StartTransaction())
+                {
+                    BlockReference pair = (BlockReference)trans.GetObject(((BlockTableRecord)trans.GetObject(db.CurrentSpaceId, OpenMode.ForRead)).First(), OpenMode.ForRead);
+                    ((Entity)trans.GetObject(((BlockTableRecord)trans.GetObject(pair.BlockTableRecord, OpenMode.ForRead)).First(), OpenMode.ForWrite)).LayerId = frozen;
+                    trans.Commit();
+                }
+            });
+            Assert.Contains("Objects compared: 1 in the first set with 1 in the second set", output);
+            Assert.Contains("[F] box 21 0 0 24 1 1\n[12] box 23 0 0 24 1 1\nblock", output);
+
+            string picked = Run(Commands.DashDoIt, Blocks, "n\nE/C\nx\n");
+            Assert.Contains("E/C\n1 was filtered out (not a solid), 0 total", picked);
         }
     }
 }
