@@ -77,12 +77,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public Editor Editor { get; private set; }
 
-        /// <summary>Queues the text as typed input: the next prompts read it before the console.</summary>
+        /// <summary>Queues each line of the text that ends with a newline as typed input: the next prompts read it before the console.</summary>
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
         {
-            foreach (string line in (command.EndsWith("\n") ? command.Substring(0, command.Length - 1) : command).Split('\n'))
+            string[] lines = command.Split('\n');
+            for (int i = 0; i < lines.Length - 1; i++)
             {
-                this.queued.Enqueue(line);
+                this.queued.Enqueue(lines[i]);
             }
         }
 

@@ -39,7 +39,9 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public event SelectionAddedEventHandler SelectionAdded;
 
+#pragma warning disable CS0067 // there is no cursor to roll over objects
         public event RolloverEventHandler Rollover;
+#pragma warning restore CS0067
 
         public bool UseCommandLineInterface { get; set; }
 
