@@ -20,14 +20,6 @@ namespace Autodesk.AutoCAD.Interfere
         internal InterfereForm(InterfereApplication application)
         {
             this.application = application;
-            this.Text = LocalResources.GetString("IDS_INTERFERE_FORM_TITLE");
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.AutoSize = true;
-            this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            this.StartPosition = FormStartPosition.CenterScreen;
-
             Button previousButton = NewButton("previousButton", "IDS_INTERFERE_FORM_PREVIOUS");
             previousButton.Click += (sender, e) => this.MoveToPair(-1);
             Button nextButton = NewButton("nextButton", "IDS_INTERFERE_FORM_NEXT");
@@ -47,20 +39,40 @@ namespace Autodesk.AutoCAD.Interfere
             this.deleteCheckBox.Checked = application.EraseInterferenceObjects;
             this.deleteCheckBox.CheckedChanged += (sender, e) => this.application.EraseInterferenceObjects = this.deleteCheckBox.Checked;
 
-            FlowLayoutPanel browse = new FlowLayoutPanel();
-            browse.AutoSize = true;
-            browse.Controls.AddRange(new Control[] { previousButton, nextButton });
+            foreach (Label label in new Label[] { this.comparedLabel, this.firstSetLabel, this.secondSetLabel, this.pairsLabel })
+            {
+                label.AutoSize = true;
+            }
+            LayOut(this, "IDS_INTERFERE_FORM_TITLE", this.comparedLabel, this.firstSetLabel, this.secondSetLabel, this.pairsLabel, Row(previousButton, nextButton), this.zoomCheckBox, this.deleteCheckBox, closeButton);
+        }
+
+        /// <summary>
+        /// Makes the form a fixed dialog that shows the controls in one column
+        /// </summary>
+        internal static void LayOut(Form form, string titleId, params Control[] controls)
+        {
+            form.Text = LocalResources.GetString(titleId);
+            form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.MaximizeBox = false;
+            form.MinimizeBox = false;
+            form.AutoSize = true;
+            form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            form.StartPosition = FormStartPosition.CenterScreen;
             FlowLayoutPanel panel = new FlowLayoutPanel();
             panel.FlowDirection = FlowDirection.TopDown;
             panel.WrapContents = false;
             panel.AutoSize = true;
             panel.Padding = new Padding(10);
-            foreach (Label label in new Label[] { this.comparedLabel, this.firstSetLabel, this.secondSetLabel, this.pairsLabel })
-            {
-                label.AutoSize = true;
-            }
-            panel.Controls.AddRange(new Control[] { this.comparedLabel, this.firstSetLabel, this.secondSetLabel, this.pairsLabel, browse, this.zoomCheckBox, this.deleteCheckBox, closeButton });
-            this.Controls.Add(panel);
+            panel.Controls.AddRange(controls);
+            form.Controls.Add(panel);
+        }
+
+        internal static FlowLayoutPanel Row(params Control[] controls)
+        {
+            FlowLayoutPanel row = new FlowLayoutPanel();
+            row.AutoSize = true;
+            row.Controls.AddRange(controls);
+            return row;
         }
 
         internal static Button NewButton(string name, string textId)

@@ -11,14 +11,6 @@ namespace Autodesk.AutoCAD.Interfere
     {
         internal SettingsForm(InterfereApplication application)
         {
-            this.Text = LocalResources.GetString("IDS_INTERFERE_SETTINGS_TITLE");
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.MaximizeBox = false;
-            this.MinimizeBox = false;
-            this.AutoSize = true;
-            this.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            this.StartPosition = FormStartPosition.CenterScreen;
-
             RadioButton pairRadioButton = new RadioButton();
             pairRadioButton.Name = "pairRadioButton";
             pairRadioButton.Text = LocalResources.GetString("IDS_INTERFERE_SETTINGS_PAIR");
@@ -45,16 +37,7 @@ namespace Autodesk.AutoCAD.Interfere
             this.AcceptButton = okButton;
             this.CancelButton = cancelButton;
 
-            FlowLayoutPanel buttons = new FlowLayoutPanel();
-            buttons.AutoSize = true;
-            buttons.Controls.AddRange(new Control[] { okButton, cancelButton });
-            FlowLayoutPanel panel = new FlowLayoutPanel();
-            panel.FlowDirection = FlowDirection.TopDown;
-            panel.WrapContents = false;
-            panel.AutoSize = true;
-            panel.Padding = new Padding(10);
-            panel.Controls.AddRange(new Control[] { highlight, buttons });
-            this.Controls.Add(panel);
+            InterfereForm.LayOut(this, "IDS_INTERFERE_SETTINGS_TITLE", highlight, InterfereForm.Row(okButton, cancelButton));
         }
     }
 }
