@@ -255,7 +255,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal DBObject GetObject(ObjectId id)
         {
-            return id.Database.objects[id.Handle];
+            return this.objects[id.Handle];
         }
 
         internal ObjectId Find(string handle)
@@ -269,18 +269,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
             this.transactions.Add(trans);
         }
 
-        internal void Close(Transaction trans, List<Action> undo, bool commit)
+        internal void Close(Transaction trans, bool commit)
         {
             this.transactions.Remove(trans);
             if (commit && this.transactions.Count > 0)
             {
-                this.transactions[this.transactions.Count - 1].Undo.AddRange(undo);
+                this.transactions[this.transactions.Count - 1].Undo.AddRange(trans.Undo);
             }
             else if (!commit)
             {
-                for (int i = undo.Count - 1; i >= 0; i--)
+                for (int i = trans.Undo.Count - 1; i >= 0; i--)
                 {
-                    undo[i]();
+                    trans.Undo[i]();
                 }
             }
         }
@@ -374,7 +374,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (this.open)
             {
                 this.open = false;
-                this.database.Close(this, this.Undo, commit);
+                this.database.Close(this, commit);
             }
         }
     }

@@ -29,12 +29,12 @@ namespace Autodesk.AutoCAD.EditorInput
     public class Editor
     {
         private readonly Document document;
-        private ObjectId[] impliedSelection = new ObjectId[0];
 
         internal Editor(Document document)
         {
             this.document = document;
             this.ViewFrames = new ObjectId[0];
+            this.ImpliedSelection = new ObjectId[0];
         }
 
         public event SelectionAddedEventHandler SelectionAdded;
@@ -53,10 +53,7 @@ namespace Autodesk.AutoCAD.EditorInput
         /// <summary>The objects the view is zoomed to; none: the whole drawing.</summary>
         internal ObjectId[] ViewFrames { get; set; }
 
-        internal ObjectId[] ImpliedSelection
-        {
-            get { return this.impliedSelection; }
-        }
+        internal ObjectId[] ImpliedSelection { get; private set; }
 
         public void WriteMessage(string message)
         {
@@ -165,7 +162,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public void SetImpliedSelection(ObjectId[] selectedObjects)
         {
-            this.impliedSelection = selectedObjects ?? new ObjectId[0];
+            this.ImpliedSelection = selectedObjects ?? new ObjectId[0];
         }
 
         public void SetImpliedSelection(SelectionSet selection)
@@ -230,9 +227,8 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 this.SelectionAdded(this, args);
             }
-            int before = selected.Count;
             selected.AddRange(added.GetObjectIds().Where((id, i) => !args.Removed.Contains(i)));
-            this.WriteMessage(string.Format("\n{0} found, {1} removed, {2} total", added.Count, added.Count - (selected.Count - before), selected.Count));
+            this.WriteMessage(string.Format("\n{0} found, {1} removed, {2} total", added.Count, args.Removed.Count, selected.Count));
         }
     }
 
