@@ -1200,6 +1200,7 @@ namespace Autodesk.AutoCAD.Interfere
                         peo.Keywords.Default = "eXit";
                         Editor ed = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor;
 
+                        List<string> pickedPaths = new List<string>(); // each pick as its containers and the picked id, so that a repeated pick is not cloned again
                         PromptNestedEntityResult per;
                         do
                         {
@@ -1211,7 +1212,8 @@ namespace Autodesk.AutoCAD.Interfere
                                 {
                                     if (per.ObjectId.IsValid)
                                     {
-                                        if (!oldNestedObjs.Contains(per.ObjectId))
+                                        string pickedPath = string.Join("/", per.GetContainers()) + "/" + per.ObjectId;
+                                        if (!oldNestedObjs.Contains(per.ObjectId) && !pickedPaths.Contains(pickedPath))
                                         {
                                             using (Transaction trans = Util.curDb().TransactionManager.StartTransaction())
                                             {
@@ -1222,6 +1224,7 @@ namespace Autodesk.AutoCAD.Interfere
                                                     Util.print("\n" + string.Format(LocalResources.GetString("IDS_INTERFERE_ONE_FILTERED_OUT"), totalpicked));
                                                     continue;
                                                 }
+                                                pickedPaths.Add(pickedPath);
 
                                                 //need to clone objects from the same Block table as the current space to ensure that
                                                 //we do not clone from an internally referenced drawing, opened as an xref

@@ -126,8 +126,8 @@ namespace Autodesk.AutoCAD.Interfere.Tests
         [Fact]
         public void NestedPickClonesTheSolidWhereTheBlockReferencePutsIt()
         {
-            string output = Run(Commands.DashDoIt, Blocks, "n\nD/9/7\n\n\nF\n\nYes\n");
-            Assert.Contains("Select nested objects or [eXit] <eXit>: D/9/7 1 found\nSelect nested objects or [eXit] <eXit>: \n1 found, 0 removed, 1 total", output);
+            string output = Run(Commands.DashDoIt, Blocks, "n\nD/9/7\nD/9/7\n\n\nF\n\nYes\n");
+            Assert.Contains("Select nested objects or [eXit] <eXit>: D/9/7 1 found\nSelect nested objects or [eXit] <eXit>: D/9/7\nSelect nested objects or [eXit] <eXit>: \n1 found, 0 removed, 1 total", output);
             Assert.Contains("Interfering pairs: 1", output);
             Assert.Contains("[F] box 21 0 0 24 1 1\n[11] box 21 0 0 22 1 1\nblock", output);
         }
