@@ -34,7 +34,7 @@ namespace Autodesk.AutoCAD.Interfere
         private Dictionary<int, InterferingSet> interferenceSets;
         private ObjectIdCollection secondSetIds;
         private ObjectIdCollection firstSetIds;
-        private bool eraseIntereferenceObjects = true;
+        private bool eraseInterferenceObjects = true;
         private bool highlightPairs = true;
         private bool zoom = true;
         private bool allowZoom = true;
@@ -95,11 +95,11 @@ namespace Autodesk.AutoCAD.Interfere
         {
             get
             {
-                return this.eraseIntereferenceObjects;
+                return this.eraseInterferenceObjects;
             }
             set
             {
-                this.eraseIntereferenceObjects = value;
+                this.eraseInterferenceObjects = value;
             }
         }
 
@@ -476,7 +476,7 @@ namespace Autodesk.AutoCAD.Interfere
         private void FindAndAddNestedEntities(Entity ent, Hashtable map, Transaction trans)
         {
             DBObjectCollection clones = new DBObjectCollection();
-            if (ContainsNestedInteferencePE(ent, true, clones))
+            if (ContainsNestedInterferencePE(ent, true, clones))
             {
                 foreach (DBObject dbObj in clones)
                 {
@@ -1026,7 +1026,7 @@ namespace Autodesk.AutoCAD.Interfere
                 {
                     Entity ent = trans.GetObject(resObj.ObjectId) as Entity;
                     DebugUtil.Assert(ent != null, "AcInterfere: Null entity");
-                    if (!HasInterferencePE(ent) && !ContainsNestedInteferencePE(ent, false, null))
+                    if (!HasInterferencePE(ent) && !ContainsNestedInterferencePE(ent, false, null))
                         e.Remove(j);
                     // Filter out previously selected Set1
                     if (firstSetIds != null && firstSetIds.Contains(ent.ObjectId))
@@ -1036,7 +1036,7 @@ namespace Autodesk.AutoCAD.Interfere
             }
         }
 
-        private static bool ContainsNestedInteferencePE(Entity ent, bool findAll, DBObjectCollection clonedObjects)
+        private static bool ContainsNestedInterferencePE(Entity ent, bool findAll, DBObjectCollection clonedObjects)
         {
             if (!(ent is BlockReference))
             {
@@ -1064,7 +1064,7 @@ namespace Autodesk.AutoCAD.Interfere
                                     else
                                         clonedObjects.Add(childEnt);
                                 }
-                                else if (ContainsNestedInteferencePE(childEnt, findAll, clonedObjects))
+                                else if (ContainsNestedInterferencePE(childEnt, findAll, clonedObjects))
                                 {
                                     bContains = true;
                                     if (!findAll)
