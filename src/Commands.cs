@@ -20,8 +20,8 @@ namespace Autodesk.AutoCAD.Interfere
 			using (InterfereApplication oInterfere = new InterfereApplication())
 			{
 				// possible modal mode:
-				bool nModal = Application.DocumentManager.MdiActiveDocument.Editor.UseCommandLineInterface;
-				oInterfere.InterfereCommand(nModal);
+				bool commandLineOnly = Application.DocumentManager.MdiActiveDocument.Editor.UseCommandLineInterface;
+				oInterfere.InterfereCommand(commandLineOnly);
 			}
 		}
 		[CommandMethod("InterfereCommand", "-INTERFERE", "-INTERFERE",

@@ -771,8 +771,8 @@ namespace Autodesk.AutoCAD.Interfere
 
         private void ZoomObjects(ObjectId[] ids)
         {
-            bool bColsys = (Convert.ToInt16(Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("GRIPS")) == 1);
-            if (bColsys)
+            bool bGrips = (Convert.ToInt16(Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("GRIPS")) == 1);
+            if (bGrips)
             {
                 Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable("GRIPS", 0);
             }
@@ -797,7 +797,7 @@ namespace Autodesk.AutoCAD.Interfere
             currentView.Dispose();
 
             doc.Editor.SetImpliedSelection((SelectionSet)null);
-            if (bColsys)
+            if (bGrips)
             {
                 Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable("GRIPS", 1);
             }
