@@ -106,7 +106,6 @@ namespace Autodesk.AutoCAD.Interfere
         internal void InterfereCommand(bool commandLineOnly)
         {
             this.PersistedData(false);
-            ObjectIdCollection col = new ObjectIdCollection();
             Database workingDatabase = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database;
             this.nestedIds = new Dictionary<ObjectId, ObjectId>();
             this.clonedToPickedIdMap = new Dictionary<ObjectId, ObjectId>();
@@ -912,15 +911,14 @@ namespace Autodesk.AutoCAD.Interfere
 
         internal int CountInterferingIdsInSet(ObjectIdCollection ids)
         {
-            ObjectIdCollection set = ids;
             int count = 0;
-            if (set != null)
+            if (ids != null)
             {
                 foreach (KeyValuePair<ObjectId, ObjectId> kvp in nestedIds)
                 {
-                    if (set.Contains(kvp.Value))
+                    if (ids.Contains(kvp.Value))
                     {
-                        set.Add(kvp.Key);
+                        ids.Add(kvp.Key);
                     }
                 }
 
@@ -932,7 +930,7 @@ namespace Autodesk.AutoCAD.Interfere
                     setObjs.Add(obj.secondObject);
                 }
 
-                foreach (ObjectId id in set)
+                foreach (ObjectId id in ids)
                 {
                     if (setObjs.Contains(id))
                     {
@@ -941,7 +939,7 @@ namespace Autodesk.AutoCAD.Interfere
                 }
 
                 setObjs.Dispose();
-                set.Dispose();
+                ids.Dispose();
             }
 
 
@@ -1207,8 +1205,7 @@ namespace Autodesk.AutoCAD.Interfere
                             per = ed.GetNestedEntity(peo);
                             if (per.Status == PromptStatus.OK)
                             {
-                                ObjectId pickedId = per.ObjectId;
-                                if (!pickedId.IsNull)
+                                if (!per.ObjectId.IsNull)
                                 {
                                     if (per.ObjectId.IsValid)
                                     {
@@ -1240,7 +1237,7 @@ namespace Autodesk.AutoCAD.Interfere
                                                     if (!cloneId.IsNull)
                                                     {
                                                         ObjectId[] containers = per.GetContainers();
-                                                        clonedToPickedIdMap[cloneId] = (containers[containers.Length - 1]);
+                                                        clonedToPickedIdMap[cloneId] = containers[containers.Length - 1];
                                                         nestedIds[cloneId] = per.ObjectId;
                                                         oldNestedObjs.Add(cloneId);
                                                     }
